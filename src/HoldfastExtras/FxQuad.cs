@@ -1,0 +1,20 @@
+using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using Steamworks;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace HoldfastExtras
+{
+    /// <summary>
+    /// Plain value record for one map overlay marker, copied on assignment.
+    /// </summary>
+    public struct FxQuad
+    {
+        public Vector2 pos, size, dir;
+        public Color color;
+        public int sprite;
+    }
+}
