@@ -1,9 +1,7 @@
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using Steamworks;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace HoldfastExtras
