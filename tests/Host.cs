@@ -61,15 +61,37 @@ public class Host
     public static T Field<T>(object target, string name)
         => (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
 
+    public static void SetField(object target, string name, object value)
+        => target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+
+    /// <summary>Joins a server and steps through the loading into the round.</summary>
+    public static void Battle(GameplayMode mode = GameplayMode.Linebattle)
+    {
+        Game.Join("<b>EU Linebattle</b> | discord.gg/eu", MapName.GreenHillFarm, mode, 150);
+        Step(Game.LoadingSeconds + 0.2f);
+    }
+
+    /// <summary>Waits in real time, without frames, for a line that holds the text.</summary>
+    public static string Await(string text, int mark, int seconds = 8)
+    {
+        for (int i = 0; i < seconds * 20; i++, System.Threading.Thread.Sleep(50))
+        {
+            string l = Since(mark).FirstOrDefault(x => x.Contains(text));
+            if (l != null) return l;
+        }
+        throw new Xunit.Sdk.XunitException("no line with " + text);
+    }
+
     /// <summary>Back at the main menu with the menu closed and every Extras setting at its default.</summary>
     public static void Reset()
     {
         Game.Leave();
         X.SetMenu(false);
         X.SetShotMode(false);
-        foreach (var f in typeof(Extras).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
-            if (f.GetValue(X) is BepInEx.Configuration.ConfigEntryBase e && f.Name != "listening")
-                e.GetType().GetProperty("Value").SetValue(e, e.DefaultValue);
+        foreach (object plugin in new object[] { X, HoldfastDiscordStatus.DiscordStatusPlugin.I })
+            foreach (var f in plugin.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+                if (f.GetValue(plugin) is BepInEx.Configuration.ConfigEntryBase e && f.Name != "listening")
+                    e.GetType().GetProperty("Value").SetValue(e, e.DefaultValue);
         Step(0.5f);
     }
 
