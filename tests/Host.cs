@@ -71,6 +71,16 @@ public class Host
         Step(Game.LoadingSeconds + 0.2f);
     }
 
+    /// <summary>A silent 16-bit mono WAV file of this length.</summary>
+    public static void Wav(string path, float seconds)
+    {
+        int rate = 8000, data = (int)(rate * seconds) * 2;
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + data); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+        w.Write(Encoding.ASCII.GetBytes("data")); w.Write(data); w.Write(new byte[data]);
+    }
+
     /// <summary>Waits in real time, without frames, for a line that holds the text.</summary>
     public static string Await(string text, int mark, int seconds = 8)
     {
