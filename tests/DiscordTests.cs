@@ -19,12 +19,13 @@ public class DiscordTests
         Reset();
         Await("[discord] activity {\"details\":\"In the main menu\"", 0);
         int mark = Mark;
-        Game.Join("<color=#fc0><b>EU Linebattle</b></color> | https://discord.gg/eu", MapName.GreenHillFarm, GameplayMode.Linebattle, 150);
+        // The app gets only changes, so this server and map are used by no other test.
+        Game.Join("<color=#fc0><b>Sunday Siege</b></color> | https://discord.gg/eu", MapName.FortSentinel, GameplayMode.ArmySiege, 150);
         Step(3.1f);
-        Assert.Contains("\"details\":\"Loading Green Hill Farm...\",\"state\":\"EU Linebattle\"", Await("\"details\":\"Loading", mark));
+        Assert.Contains("\"details\":\"Loading Fort Sentinel...\",\"state\":\"Sunday Siege\"", Await("\"details\":\"Loading", mark));
         Step(5f);
-        string battle = Await("\"details\":\"EU Linebattle\"", mark);
-        Assert.Contains("\"state\":\"Line Battle · Green Hill Farm\"", battle);
+        string battle = Await("\"details\":\"Sunday Siege\"", mark);
+        Assert.Contains("\"state\":\"Siege · Fort Sentinel\"", battle);
         Assert.Contains("\"party\":{\"id\":\"hf-", battle);
         Assert.Contains("\"size\":[42,150]", battle);
         Assert.Contains("\"small_image\":\"armylineinfantry\",\"small_text\":\"Line Infantry · British\"", battle);

@@ -89,7 +89,7 @@ public class Host
             string l = Since(mark).FirstOrDefault(x => x.Contains(text));
             if (l != null) return l;
         }
-        throw new Xunit.Sdk.XunitException("no line with " + text);
+        throw new Xunit.Sdk.XunitException("no line with " + text + "\n" + string.Join("\n", Since(0).Where(l => l.StartsWith("[discord]") || l.Contains("Warning") || l.Contains("Error")).TakeLast(12)));
     }
 
     /// <summary>Back at the main menu with the menu closed and every Extras setting at its default.</summary>
@@ -98,6 +98,7 @@ public class Host
         Game.Leave();
         X.SetMenu(false);
         X.SetShotMode(false);
+        SetField(X, "tab", 0);
         foreach (object plugin in new object[] { X, HoldfastDiscordStatus.DiscordStatusPlugin.I })
             foreach (var f in plugin.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
                 if (f.GetValue(plugin) is BepInEx.Configuration.ConfigEntryBase e && f.Name != "listening")

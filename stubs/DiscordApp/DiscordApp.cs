@@ -88,10 +88,11 @@ namespace DiscordApp
 
         static void Write(Stream s, int op, string json)
         {
-            byte[] body = Encoding.UTF8.GetBytes(json);
-            s.Write(BitConverter.GetBytes(op));
-            s.Write(BitConverter.GetBytes(body.Length));
-            s.Write(body);
+            byte[] body = Encoding.UTF8.GetBytes(json), frame = new byte[8 + body.Length];
+            BitConverter.GetBytes(op).CopyTo(frame, 0);
+            BitConverter.GetBytes(body.Length).CopyTo(frame, 4);
+            body.CopyTo(frame, 8);
+            s.Write(frame);
         }
 
         public static void Main()
