@@ -51,9 +51,10 @@ namespace UnityEngine
             foreach (var c in coroutines.ToArray()) Resume(c);
             foreach (var e in evs)
             {
-                if (e.type == EventType.MouseDown) mouse = e.mousePosition; else e.mousePosition = mouse;
+                bool click = e.type == EventType.MouseDown;
+                if (click) mouse = e.mousePosition; else e.mousePosition = mouse;
                 Gui(e);
-                if (e.type == EventType.MouseDown) ClickReachedGame = e.type != EventType.Used;
+                if (click) ClickReachedGame = e.type != EventType.Used;
             }
             Texts.Clear();
             Gui(new Event { type = EventType.Repaint, mousePosition = mouse });
