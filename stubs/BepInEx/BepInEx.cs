@@ -21,7 +21,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
@@ -41,7 +40,6 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             Info = Pending[GetType()];
-            Info.Instance = this;
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"), Info.Metadata);
             Logger = new ManualLogSource(Info.Metadata.Name);
         }

@@ -61,7 +61,6 @@ namespace DiscordApp
                         Write(stream, 1, "{\"cmd\":\"SET_ACTIVITY\",\"data\":" + activity.GetRawText() + ",\"evt\":null,\"nonce\":" + root.GetProperty("nonce").GetRawText() + "}");
                     }
                     else if (op == 2) break;
-                    else if (op == 3) Write(stream, 4, json);
                 }
             }
             catch (Exception e) when (e is IOException || e is JsonException || e is KeyNotFoundException) { Console.WriteLine("[discord] client dropped: " + e.Message); }

@@ -35,7 +35,6 @@ namespace UnityEngine
 
         public override int width => w;
         public override int height => h;
-        public bool isReadable => pixels != null;
 
         public static Texture2D whiteTexture
         {
@@ -48,7 +47,6 @@ namespace UnityEngine
 
         Color32[] Readable => pixels ?? throw new InvalidOperationException("Texture '" + name + "' is not readable.");
         public void SetPixel(int x, int y, Color c) => Readable[y * w + x] = c;
-        public Color GetPixel(int x, int y) => Readable[y * w + x];
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, Readable, Readable.Length);
         public void Apply() { }
         /// <summary>With makeNoLongerReadable the CPU copy of the pixels is dropped.</summary>
@@ -70,7 +68,6 @@ namespace UnityEngine
         // The legacy particle shaders have a tint colour.
         public bool HasProperty(string property) => property == "_TintColor" && shader.name.Contains("Particles");
         public void SetColor(string property, Color c) => colors[property] = c;
-        public Color GetColor(string property) => colors.TryGetValue(property, out var c) ? c : default;
     }
 
     public class Camera : Behaviour
