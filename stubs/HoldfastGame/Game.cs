@@ -76,8 +76,8 @@ namespace HoldfastGame
             State.RoundIdentifier = ++rounds;
             Refs.clientGameManager.CurrentRoundGameDetails = new RoundGameDetails { MaxPlayers = cap };
             var players = Refs.clientRoundPlayerManager;
+            DropPlayers();
             players.LocalPlayer = Player("You", FactionCountry.British, PlayerClass.ArmyLineInfantry);
-            players.roundPlayersList.Clear();
             for (int i = 1; i <= 41; i++)
                 players.roundPlayersList.Add(Player("Player " + i, i % 2 == 0 ? FactionCountry.British : FactionCountry.French, PlayerClass.ArmyLineInfantry));
             killsSinceDeath = 0;
@@ -95,6 +95,19 @@ namespace HoldfastGame
                 PlayerBase = new PlayerBase { SpawnedAndAlive = true },
                 PlayerActorInitializer = new PlayerActorInitializer { CurrentModel = new PlayerModel { modelBonePositions = new ModelBonePositions { chest = chest } } },
             };
+        }
+
+        /// <summary>The round's players leave, and their bodies with them.</summary>
+        static void DropPlayers()
+        {
+            var players = Refs.clientRoundPlayerManager;
+            foreach (var p in players.roundPlayersList.Append(players.LocalPlayer).Where(p => p != null))
+            {
+                UnityEngine.Object.Destroy(p.PlayerTransform.gameObject);
+                UnityEngine.Object.Destroy(p.PlayerActorInitializer.CurrentModel.modelBonePositions.chest.gameObject);
+            }
+            players.LocalPlayer = null;
+            players.roundPlayersList.Clear();
         }
 
         /// <summary>Puts a player's body in front of the local camera, at the given distance.</summary>
@@ -131,8 +144,7 @@ namespace HoldfastGame
             State.InMapLoadingProcess = State.LevelRunning = false;
             State.CurrentLoadedMap = null;
             State.CurrentLobbyServerName = null;
-            Refs.clientRoundPlayerManager.LocalPlayer = null;
-            Refs.clientRoundPlayerManager.roundPlayersList.Clear();
+            DropPlayers();
             Refs.scoreboardManager.Showing = false;
             loadedAt = float.MaxValue;
         }
