@@ -121,18 +121,20 @@ namespace HoldfastGame
         /// <summary>The local player kills the first enemy, who stands in front of them.</summary>
         public static void Kill(bool headshot, float distance = 20f)
         {
-            ClientRoundPlayer me = Me, victim = Refs.clientRoundPlayerManager.roundPlayersList.First(p => p.PlayerStartData.Faction != me.PlayerStartData.Faction);
+            ClientRoundPlayer victim = Enemy();
             PlaceInFront(victim, distance);
-            scoreLog.DisplayScore(me, victim, new PlayerKilledPlayerScorableAction { Headshot = headshot, KillStreak = ++killsSinceDeath });
+            scoreLog.DisplayScore(Me, victim, new PlayerKilledPlayerScorableAction { Headshot = headshot, KillStreak = ++killsSinceDeath });
         }
+
+        /// <summary>The first player of another faction than the local player's.</summary>
+        static ClientRoundPlayer Enemy() => Refs.clientRoundPlayerManager.roundPlayersList.First(p => p.PlayerStartData.Faction != Me.PlayerStartData.Faction);
 
         /// <summary>An enemy kills the local player.</summary>
         public static void Die()
         {
-            ClientRoundPlayer me = Me, enemy = Refs.clientRoundPlayerManager.roundPlayersList.First(p => p.PlayerStartData.Faction != me.PlayerStartData.Faction);
-            me.PlayerBase.SpawnedAndAlive = false;
+            Me.PlayerBase.SpawnedAndAlive = false;
             killsSinceDeath = 0;
-            scoreLog.DisplayScore(enemy, me, new PlayerKilledPlayerScorableAction { KillStreak = 1 });
+            scoreLog.DisplayScore(Enemy(), Me, new PlayerKilledPlayerScorableAction { KillStreak = 1 });
         }
 
         public static void Scoreboard(bool showing) => Refs.scoreboardManager.Showing = showing;

@@ -32,6 +32,7 @@ namespace UnityEngine
     {
         public Color textColor;
         public Texture2D background;
+        internal GUIStyleState Copy() => (GUIStyleState)MemberwiseClone();
     }
 
     public class GUIStyle
@@ -46,9 +47,7 @@ namespace UnityEngine
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
-            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
-            hover = new GUIStyleState { textColor = other.hover.textColor, background = other.hover.background };
-            active = new GUIStyleState { textColor = other.active.textColor, background = other.active.background };
+            normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy();
             fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap; fontSize = other.fontSize;
         }
 
