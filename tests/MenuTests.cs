@@ -43,6 +43,7 @@ public class MenuTests
         int mark = Mark;
         Click("Show Holdfast on my Discord profile");
         Assert.False(DiscordStatusPlugin.I.on.Value);
+        Assert.Contains("On = false", File.ReadAllLines(Path.Combine(GameDir, "BepInEx", "config", "com.prilaria.discordstatus.cfg")));
         Await("[discord] activity cleared", mark);
         Click("Map");
         Assert.False(DiscordStatusPlugin.I.showMap.Value);

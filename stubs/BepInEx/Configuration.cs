@@ -1,5 +1,6 @@
-// Stand-in for BepInEx's settings: ConfigFile reads and writes BepInEx/config/<GUID>.cfg, entries
-// raise SettingChanged, and KeyboardShortcut is a key with its modifiers.
+// Stand-in for BepInEx's settings: ConfigFile reads BepInEx/config/<GUID>.cfg and writes it when a setting
+// the file lacks is bound and when a value changes, entries raise SettingChanged, and KeyboardShortcut is a
+// key with its modifiers.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,14 +39,17 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));
 
-        /// <summary>The value saved in the file for this section and key, else the default.</summary>
+        /// <summary>The value saved in the file for this section and key, else the default, and then written to the file.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             var def = new ConfigDefinition(section, key);
             var e = new ConfigEntry<T>(def, defaultValue, description);
-            if (saved.TryGetValue(def, out string text))
+            bool held = saved.TryGetValue(def, out string text);
+            if (held)
                 try { e.Value = (T)Text.Parse(text, typeof(T)); } catch (FormatException) { }
             entries.Add(e);
+            e.File = this;
+            if (!held) Save();
             return e;
         }
 
@@ -132,6 +136,7 @@ namespace BepInEx.Configuration
     {
         T value;
         readonly T defaultValue;
+        internal ConfigFile File;
         public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description) : base(definition, description)
@@ -146,6 +151,7 @@ namespace BepInEx.Configuration
             {
                 if (Equals(this.value, value)) return;
                 this.value = value;
+                File?.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
