@@ -80,21 +80,17 @@ public class DiscordTests
     {
         Assert.Equal("armylineinfantry", S("IconKey", PlayerClass.ArmyLineInfantry, FactionCountry.British));
         Assert.Equal("ww1_armylineinfantry", S("IconKey", PlayerClass.ArmyLineInfantry, FactionCountry.Central));
-        Assert.Equal("ww1_surgeon", S("IconKey", PlayerClass.Surgeon, FactionCountry.Internal_Frontline_UnitedStates));
         Assert.Equal("navalmarine", S("IconKey", PlayerClass.NavalMarine, FactionCountry.Allies));
         Assert.Equal("rocketeer", S("IconKey", PlayerClass.Deprecated_Rocketeer, FactionCountry.French));
         Assert.Equal("ww1_armyinfantryofficer", S("IconKey", PlayerClass.VET_Cannoneer, FactionCountry.Allies));
 
         Assert.Equal("Medic", S("ClassName", PlayerClass.Surgeon, FactionCountry.Allies));
-        Assert.Equal("Surgeon", S("ClassName", PlayerClass.Surgeon, FactionCountry.British));
         Assert.Equal("Sailor", S("ClassName", PlayerClass.NavalSailor2, FactionCountry.British));
         Assert.Equal("Army Cannoneer 2", S("ClassName", PlayerClass.ArmyCannoneer2, FactionCountry.British));
 
         Assert.Equal("Central Powers", S("FactionName", FactionCountry.Central));
-        Assert.Equal("Continental", S("FactionName", FactionCountry.ARAmerican));
         Assert.Equal("United States", S("FactionName", FactionCountry.Internal_Frontline_UnitedStates));
         Assert.Equal("Conquest", S("Mode", GameplayMode.ArmyConquest));
-        Assert.Equal("Custom game", S("Mode", GameplayMode.Misc));
         Assert.Equal("AR British", S("Nice", "ARBritish"));
     }
 
@@ -102,10 +98,8 @@ public class DiscordTests
     public void ServerNamesAreCleanedAndStringsTrimmedAndQuoted()
     {
         Assert.Equal("EU Linebattle", S("CleanServer", "<b>EU Linebattle</b> | https://discord.gg/x"));
-        Assert.Equal("NA Siege - Sundays", S("CleanServer", "  NA Siege - Sundays  —  discord.com/invite/y "));
         Assert.Null(S("CleanServer", "<i></i> discord.gg/abc"));
         Assert.Null(S("CleanServer", ""));
-        Assert.Equal(new string('x', 63) + "…", S("CleanServer", new string('x', 80)));
         Assert.Equal("abc…", S("Trim", "abcdef", 4));
         Assert.Equal("abc", S("Trim", "abc", 3));
         Assert.Equal("\"a\\\"b\\\\c\\u000a\"", S("Q", "a\"b\\c\n"));

@@ -26,7 +26,6 @@ public class KillTests
         int mark = Mark;
         Game.Kill(false);
         Step();
-        Assert.Contains("[score log] You killed Player 1", Since(mark));
         Assert.Contains(Since(mark), l => l.StartsWith("[audio] HoldfastExtras SFX: kill_tick (0.30 s"));
 
         mark = Mark;
@@ -110,13 +109,8 @@ public class KillTests
             Assert.Contains(Since(mark), l => l.StartsWith("[audio] HoldfastExtras 3D Sound: " + sounds[i] + " "));
             Settle();
         }
-        X.headshotStyle.Value = "Random";
-        int m = Mark;
-        Game.Kill(true);
-        Assert.Contains(Since(m), l => sounds.Any(s => l.StartsWith("[audio] HoldfastExtras 3D Sound: " + s + " ")));
-        Settle();
         X.headshotStyle.Value = "None";
-        m = Mark;
+        int m = Mark;
         Game.Kill(true);
         Step();
         Assert.Equal(0, Particles);

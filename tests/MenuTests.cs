@@ -27,9 +27,11 @@ public class MenuTests
         Step();
         Assert.Equal(0.25f, X.killVol.Value, 2);
 
+        string file = Path.Combine(GameDir, "BepInEx", "config", "com.prilaria.holdfastextras.cfg");
+        File.Delete(file);
         Press(KeyCode.Escape);
         Assert.False(X.menuOpen);
-        string[] cfg = File.ReadAllLines(Path.Combine(GameDir, "BepInEx", "config", "com.prilaria.holdfastextras.cfg"));
+        string[] cfg = File.ReadAllLines(file);
         Assert.Contains("Kill confirm tick = false", cfg);
         Assert.Contains("Headshot effect = None", cfg);
     }

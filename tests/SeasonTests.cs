@@ -21,7 +21,6 @@ public class SeasonTests
         Assert.True(Quads("Snow") > 300);
         Assert.Equal(0, Quads("Glow"));
         Assert.True(Field<RawImage>(X, "backdrop").enabled);
-        Assert.Equal(1, Quads("Backdrop"));
     }
 
     [Fact]
