@@ -92,7 +92,7 @@ public class Host
         throw new Xunit.Sdk.XunitException("no line with " + text + "\n" + string.Join("\n", Since(0).Where(l => l.StartsWith("[discord]") || l.Contains("Warning") || l.Contains("Error")).TakeLast(12)));
     }
 
-    /// <summary>Back at the main menu with the menu closed and every Extras setting at its default.</summary>
+    /// <summary>Back at the main menu with the menu closed and every setting of both plug-ins at its default.</summary>
     public static void Reset()
     {
         Game.Leave();
