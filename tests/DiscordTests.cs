@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using HoldfastDiscordStatus;
@@ -30,6 +32,23 @@ public class DiscordTests
         Assert.Contains("\"size\":[42,150]", battle);
         Assert.Contains("\"small_image\":\"armylineinfantry\",\"small_text\":\"Line Infantry · British\"", battle);
         Assert.Contains("\"timestamps\":{\"start\":", battle);
+    }
+
+    [Fact]
+    public void StatusReachesTheAppOnceTheUptimeClockHasPassed25Days()
+    {
+        // The example, 25 days on under Debian's libfaketime, with a Discord stand-in of its own.
+        string faketime = "/usr/lib/x86_64-linux-gnu/faketime/libfaketimeMT.so.1";
+        Assert.True(File.Exists(faketime), "needs the faketime package");
+        string example = AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("example", "bin"));
+        var start = new ProcessStartInfo("dotnet", Path.Combine(example, "Example.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.Environment["LD_PRELOAD"] = faketime;
+        start.Environment["FAKETIME"] = "+25d";
+        start.Environment["XDG_RUNTIME_DIR"] = Directory.CreateTempSubdirectory().FullName;
+        using Process game = Process.Start(start);
+        game.StandardInput.Write("wait 6\nquit\n");
+        game.StandardInput.Close();
+        Assert.Contains("[discord] activity {\"details\":\"In the main menu\"", game.StandardOutput.ReadToEnd());
     }
 
     [Fact]

@@ -40,8 +40,11 @@ namespace HoldfastDiscordStatus
 
         public static void Stop()
         {
+            try { Set(null); } catch { }
             running = false;
-            try { Set(null); Thread.Sleep(100); } catch { }
+            // The worker sends the cleared activity before it leaves its loop, and the pipe is
+            // closed only once the worker is gone, so no other thread is using it.
+            if (worker != null) worker.Join();
             Close();
         }
 
@@ -52,11 +55,15 @@ namespace HoldfastDiscordStatus
 
         private static void Loop()
         {
-            while (running)
+            // After Stop, the loop goes on only until the cleared activity is sent or the pipe is
+            // gone.
+            while (running || (pipe != new IntPtr(-1) && sent != null))
             {
                 try
                 {
-                    long now = Environment.TickCount;
+                    // Milliseconds of a 64-bit monotonic clock, which doesn't wrap as the int tick
+                    // count does after 24.9 days of uptime.
+                    long now = System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
                     // While disconnected, connection attempts happen at most once every 15
                     // seconds.
                     if (pipe == new IntPtr(-1)) { if (now >= nextConnect) { nextConnect = now + 15000; Connect(); } }
@@ -66,8 +73,9 @@ namespace HoldfastDiscordStatus
                         // Read both fields under the lock so the value and its flag come from the
                         // same Set call.
                         string a; bool ws; lock (gate) { a = wanted; ws = wantedSet; }
-                        // Send only a changed activity, and at most once per 4.5 seconds.
-                        if (ws && a != sent && now - lastSend >= 4500)
+                        // Send only a changed activity, and at most once per 4.5 seconds while
+                        // running.
+                        if (ws && a != sent && (!running || now - lastSend >= 4500))
                         {
                             string nonce = Guid.NewGuid().ToString("N");
                             string cmd = "{\"cmd\":\"SET_ACTIVITY\",\"args\":{\"pid\":" + System.Diagnostics.Process.GetCurrentProcess().Id +
