@@ -643,8 +643,9 @@ namespace HoldfastExtras
                 if (oldSource != null)
                 {
                     oldSource.Stop(); oldSource.clip = null;
-                    if (oldClip != null) Destroy(oldClip);
                 }
+                // A clip whose source was dropped by a fade-out or StopMusic is freed here too.
+                if (oldClip != null) Destroy(oldClip);
                 // If a track is playing, it becomes the outgoing source at full gain and the new
                 // one starts at zero gain. If not, the old clip is freed and the new track starts
                 // at full gain with no crossfade.
@@ -1081,9 +1082,10 @@ namespace HoldfastExtras
                     // Only enabled root canvases are hidden, and each one is recorded. ShowHud
                     // then re-enables exactly those, and canvases that were already off stay off.
                     if (c == null || !c.enabled || !c.isRootCanvas) continue;
-                    // The season canvas is matched by name and never hidden. Whether effects show
-                    // in screenshot mode is decided by SeasonWanted instead.
-                    if (c.gameObject.name == FxCanvasName) continue;
+                    // The season canvas, matched by name, and the headshot effects' canvas are never
+                    // hidden. Whether effects show in screenshot mode is decided by SeasonWanted and
+                    // TickWorldFx instead.
+                    if (c.gameObject.name == FxCanvasName || c.gameObject == wRoot) continue;
                     c.enabled = false;
                     hiddenCanvases.Add(c);
                 }

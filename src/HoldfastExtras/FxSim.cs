@@ -123,7 +123,9 @@ namespace HoldfastExtras
             // For example, amount 0.5 gives 325 flakes. Extra flakes are trimmed from the end, and
             // missing ones spawn above the top edge.
             int n = Mathf.RoundToInt(650 * amount);
-            if (!init)
+            // An empty bokeh list means the snow hasn't been seeded since Reset, even when another
+            // season has already stepped.
+            if (!init || bokeh.Count == 0)
             {
                 flakes.Clear();
                 for (int i = 0; i < n; i++) flakes.Add(NewFlake(true));
@@ -481,8 +483,9 @@ namespace HoldfastExtras
         private void Embers(float dt, float t, float amount)
         {
             int n = Mathf.RoundToInt(190 * amount);
-            // Embers reseed only on the first step after Reset or a resize.
-            if (!init)
+            // Embers reseed only on their first step after Reset or a resize, even when another
+            // season has already stepped.
+            if (!init || embers.Count == 0)
             {
                 embers.Clear();
                 for (int i = 0; i < n; i++) embers.Add(NewEmber(true));
