@@ -37,7 +37,8 @@ public class DiscordTests
     [Fact]
     public void StatusReachesTheAppOnceTheUptimeClockHasPassed25Days()
     {
-        // The example, 25 days on under Debian's libfaketime, with a Discord stand-in of its own.
+        // Past 24.9 days of uptime the int tick count is negative. The example runs 25 days on under
+        // Debian's libfaketime, with a Discord stand-in of its own.
         string faketime = "/usr/lib/x86_64-linux-gnu/faketime/libfaketimeMT.so.1";
         Assert.True(File.Exists(faketime), "needs the faketime package");
         string example = AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("example", "bin"));
