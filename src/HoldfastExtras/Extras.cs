@@ -1811,16 +1811,16 @@ namespace HoldfastExtras
                     p = h, v = Cone(0.18f) * W(6f, 12f), max = W(1.8f, 2.6f),
                     size = W(0.30f, 0.50f), grow = W(0.7f, 1.2f), drag = 1.4f, grav = 0.6f,
                     rot = W(0f, 360f), spin = W(-60f, 60f), phase = i * 0.03f,
-                    c = new Color(0.97f, 0.96f, 0.93f, 0.6f), sprite = 8
+                    c = new Color(0.97f, 0.96f, 0.93f, 0.6f), sprite = FxArt.Smoke
                 });
             for (i = 0; i < 60; i++)
                 Add(new WP
                 {
                     p = h, v = Cone(0.35f) * W(6f, 13f), max = W(1.8f, 2.6f),
                     size = W(0.03f, 0.05f), drag = 0.9f, grav = 6f,
-                    c = new Color(1f, 1f, 1f, 0.95f), sprite = 1
+                    c = new Color(1f, 1f, 1f, 0.95f), sprite = FxArt.Dot
                 });
-            Add(new WP { p = h, max = 0.25f, size = 1.2f, c = new Color(1f, 1f, 0.95f, 0.5f), sprite = 0, glow = true });
+            Add(new WP { p = h, max = 0.25f, size = 1.2f, c = new Color(1f, 1f, 0.95f, 0.5f), sprite = FxArt.Glow, glow = true });
         }
 
         /// <summary>Gold coins bursting out of the head, spinning as they fall.</summary>
@@ -1833,9 +1833,9 @@ namespace HoldfastExtras
                     p = h, v = Cone(0.32f) * W(8f, 14f), max = W(2.4f, 3.2f),
                     size = W(0.12f, 0.17f), drag = 0.15f, grav = 9.8f,
                     flip = W(0f, 6.28f), flipRate = W(12f, 22f),
-                    c = new Color(1f, 0.80f, 0.25f), sprite = 9, coin = true
+                    c = new Color(1f, 0.80f, 0.25f), sprite = FxArt.Coin, coin = true
                 });
-            Add(new WP { p = h, max = 0.3f, size = 1.4f, c = new Color(1f, 0.85f, 0.4f, 0.6f), sprite = 0, glow = true });
+            Add(new WP { p = h, max = 0.3f, size = 1.4f, c = new Color(1f, 0.85f, 0.4f, 0.6f), sprite = FxArt.Glow, glow = true });
         }
 
         /// <summary>A rocket that climbs, then explodes in a shower of stars and crackle.</summary>
@@ -1845,14 +1845,14 @@ namespace HoldfastExtras
             {
                 p = h, v = Cone(0.06f) * W(14f, 15.5f), max = 3f, size = 0.12f, grav = 9.8f, drag = 0.05f,
                 rocket = true, burstCol = RocketCols[wr.Next(RocketCols.Length)],
-                c = new Color(1f, 0.85f, 0.6f), sprite = 3, glow = true, stretch = true
+                c = new Color(1f, 0.85f, 0.6f), sprite = FxArt.Streak, glow = true, stretch = true
             });
-            Add(new WP { p = h, max = 0.2f, size = 1.2f, c = new Color(1f, 0.8f, 0.5f, 0.7f), sprite = 0, glow = true });
+            Add(new WP { p = h, max = 0.2f, size = 1.2f, c = new Color(1f, 0.8f, 0.5f, 0.7f), sprite = FxArt.Glow, glow = true });
             for (int i = 0; i < 6; i++)
                 Add(new WP
                 {
                     p = h, v = WSphere() * 0.6f + Vector3.up, max = 1.2f, size = 0.30f, grow = 0.8f,
-                    drag = 2f, c = new Color(0.8f, 0.78f, 0.74f, 0.45f), sprite = 8
+                    drag = 2f, c = new Color(0.8f, 0.78f, 0.74f, 0.45f), sprite = FxArt.Smoke
                 });
         }
 
@@ -1864,11 +1864,11 @@ namespace HoldfastExtras
                 Add(new WP
                 {
                     p = at, v = WSphere() * W(8f, 11f), max = W(1.1f, 1.6f), size = 0.10f, drag = 1.6f, grav = 3f,
-                    c = col, sprite = 3, glow = true, stretch = true, crackle = i % 3 == 0, flip = W(0f, 6.28f)
+                    c = col, sprite = FxArt.Streak, glow = true, stretch = true, crackle = i % 3 == 0, flip = W(0f, 6.28f)
                 });
             }
-            Add(new WP { p = at, max = 0.3f, size = 6f, c = Color.Lerp(col, Color.white, 0.5f), sprite = 0, glow = true });
-            Add(new WP { p = at, max = 0.15f, size = 2f, c = Color.white, sprite = 5, glow = true });
+            Add(new WP { p = at, max = 0.3f, size = 6f, c = Color.Lerp(col, Color.white, 0.5f), sprite = FxArt.Glow, glow = true });
+            Add(new WP { p = at, max = 0.15f, size = 2f, c = Color.white, sprite = FxArt.Star, glow = true });
         }
 
         /// <summary>A cork popping out of the head, then a spray of sparkly gold bubbles.</summary>
@@ -1877,19 +1877,19 @@ namespace HoldfastExtras
             Add(new WP
             {
                 p = h, v = new Vector3(W(-0.5f, 0.5f), 18f, W(-0.5f, 0.5f)), max = 3.6f, size = 0.12f,
-                grav = 9.8f, spin = 900f, c = new Color(0.78f, 0.62f, 0.40f), sprite = 1
+                grav = 9.8f, spin = 900f, c = new Color(0.78f, 0.62f, 0.40f), sprite = FxArt.Dot
             });
             for (int i = 0; i < 110; i++)
                 Add(new WP
                 {
                     p = h, v = Cone(0.15f) * W(9f, 15f), max = W(1.6f, 2.6f), size = W(0.04f, 0.07f),
-                    drag = 0.35f, grav = 9.8f, phase = i * 0.008f, c = new Color(1f, 0.82f, 0.35f), sprite = 1
+                    drag = 0.35f, grav = 9.8f, phase = i * 0.008f, c = new Color(1f, 0.82f, 0.35f), sprite = FxArt.Dot
                 });
             for (int i = 0; i < 8; i++)
                 Add(new WP
                 {
                     p = h, v = Cone(0.2f) * W(3f, 6f), max = 1.4f, size = 0.25f, grow = 0.6f, drag = 1.5f,
-                    phase = i * 0.05f, c = new Color(1f, 0.98f, 0.9f, 0.5f), sprite = 8
+                    phase = i * 0.05f, c = new Color(1f, 0.98f, 0.9f, 0.5f), sprite = FxArt.Smoke
                 });
         }
 
@@ -1906,7 +1906,7 @@ namespace HoldfastExtras
                     ringCenter = h, ringVel = up, ringR = 0.45f, ringAng = ang, ringSpeed = 4.0f,
                     burstT = 1.05f, max = 3.2f, size = 0.16f,
                     rot = i % 2 == 0 ? 28f : -28f, c = Color.Lerp(new Color(1f, 0.86f, 0.38f), new Color(0.85f, 0.65f, 0.2f), (i % 3) / 2f),
-                    sprite = 7
+                    sprite = FxArt.Leaf
                 });
             }
             for (int i = 0; i < 24; i++)
@@ -1915,7 +1915,7 @@ namespace HoldfastExtras
                 {
                     p = h, v = Cone(0.12f) * W(8f, 11.5f), max = W(1.0f, 1.4f), size = W(0.12f, 0.20f), drag = 0.4f,
                     grav = 9.8f, phase = i * 0.02f,
-                    c = new Color(1f, 0.93f, 0.6f), sprite = 5, glow = true
+                    c = new Color(1f, 0.93f, 0.6f), sprite = FxArt.Star, glow = true
                 });
             }
         }
@@ -2017,7 +2017,7 @@ namespace HoldfastExtras
                             // Ring flashes stop being added at 880 particles. This keeps room
                             // under Add's 1400 cap for the leaves and bursts already running.
                             if (wparts.Count < 880)
-                                Add(new WP { p = p.ringCenter, max = 0.4f, size = 3f, c = new Color(1f, 0.85f, 0.4f, 0.25f), sprite = 0, glow = true });
+                                Add(new WP { p = p.ringCenter, max = 0.4f, size = 3f, c = new Color(1f, 0.85f, 0.4f, 0.25f), sprite = FxArt.Glow, glow = true });
                         }
                     }
                     else
@@ -2046,7 +2046,7 @@ namespace HoldfastExtras
                                     p = p.p,
                                     v = WSphere() * 0.6f - p.v * 0.05f,
                                     max = W(0.35f, 0.6f), size = 0.05f, drag = 2f, grav = 2f,
-                                    c = new Color(1f, 0.7f, 0.35f), sprite = 1, glow = true
+                                    c = new Color(1f, 0.7f, 0.35f), sprite = FxArt.Dot, glow = true
                                 });
                             }
                             // The rocket bursts at the top of its climb, once its upward speed
@@ -2079,13 +2079,12 @@ namespace HoldfastExtras
                 // px per metre.
                 float ppu = Screen.height / (2f * dist * tan);
                 float age = t / p.max;
-                // Each sprite fades differently. Sprite 0, and short sprite 5 flashes under 0.4 s,
-                // fade linearly. Longer sprite 5 pulses in and out with a sine. Sprite 7 leaves
-                // fade in over the first 15% and out from 65%. Everything else stays full until
-                // 55% of its life.
-                float fade = p.sprite == 0 || (p.sprite == 5 && p.max < 0.4f) ? 1f - age
-                    : p.sprite == 7 ? (age < 0.15f ? age / 0.15f : 1f - Mathf.SmoothStep(0.65f, 1f, age))
-                    : p.sprite == 5 ? Mathf.Sin(Mathf.PI * age)
+                // Each sprite fades differently. Glow, and short Star flashes under 0.4 s, fade
+                // linearly. A longer Star pulses in and out with a sine. Leaves fade in over the
+                // first 15% and out from 65%. Everything else stays full until 55% of its life.
+                float fade = p.sprite == FxArt.Glow || (p.sprite == FxArt.Star && p.max < 0.4f) ? 1f - age
+                    : p.sprite == FxArt.Leaf ? (age < 0.15f ? age / 0.15f : 1f - Mathf.SmoothStep(0.65f, 1f, age))
+                    : p.sprite == FxArt.Star ? Mathf.Sin(Mathf.PI * age)
                     : 1f - Mathf.SmoothStep(0.55f, 1f, age);
                 // Crackle particles flicker in the second half of their life. The sine gates them
                 // between full and 10% brightness about eight times a second, and the per-particle
@@ -2108,10 +2107,10 @@ namespace HoldfastExtras
                     // Streak heads start white and take on their own colour over the first 0.12 s.
                     Color head = Color.Lerp(Color.white, col, Mathf.Clamp01(t / 0.12f));
                     head.a = col.a;
-                    dest.Add(new FxQuad { pos = pos - dir * len * 0.25f, size = new Vector2(len, pix * 1.4f), dir = dir, color = head, sprite = 3 });
+                    dest.Add(new FxQuad { pos = pos - dir * len * 0.25f, size = new Vector2(len, pix * 1.4f), dir = dir, color = head, sprite = FxArt.Streak });
                     Color halo = col;
                     halo.a *= 0.25f;
-                    dest.Add(new FxQuad { pos = pos, size = new Vector2(pix * 5f, pix * 5f), dir = Vector2.right, color = halo, sprite = 0 });
+                    dest.Add(new FxQuad { pos = pos, size = new Vector2(pix * 5f, pix * 5f), dir = Vector2.right, color = halo, sprite = FxArt.Glow });
                 }
                 else if (p.coin)
                 {
@@ -2121,9 +2120,9 @@ namespace HoldfastExtras
                     float across = Mathf.Abs(Mathf.Cos(p.flip));
                     Color side = Color.Lerp(col * new Color(0.75f, 0.7f, 0.6f, 1f), col, across);
                     side.a = col.a;
-                    dest.Add(new FxQuad { pos = pos, size = new Vector2(Mathf.Max(pix * 0.18f, pix * across), pix), dir = Rot2(p.rot * Mathf.Deg2Rad), color = side, sprite = 9 });
+                    dest.Add(new FxQuad { pos = pos, size = new Vector2(Mathf.Max(pix * 0.18f, pix * across), pix), dir = Rot2(p.rot * Mathf.Deg2Rad), color = side, sprite = FxArt.Coin });
                     if (across > 0.97f)
-                        wGlow.quads.Add(new FxQuad { pos = pos, size = new Vector2(pix * 2.2f, pix * 2.2f), dir = Vector2.right, color = new Color(1f, 0.95f, 0.75f, 0.8f * col.a), sprite = 5 });
+                        wGlow.quads.Add(new FxQuad { pos = pos, size = new Vector2(pix * 2.2f, pix * 2.2f), dir = Vector2.right, color = new Color(1f, 0.95f, 0.75f, 0.8f * col.a), sprite = FxArt.Star });
                 }
                 else if (p.ringR > 0f)
                 {
@@ -2137,12 +2136,12 @@ namespace HoldfastExtras
                     float ang = Mathf.Atan2(d.y, d.x) + p.rot * Mathf.Deg2Rad;
                     // Ring leaves grow from half size to full over the first 20% of their life.
                     float pop = Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(age / 0.2f));
-                    dest.Add(new FxQuad { pos = pos, size = new Vector2(pix * 2f * pop, pix * pop), dir = Rot2(ang), color = col, sprite = 7 });
+                    dest.Add(new FxQuad { pos = pos, size = new Vector2(pix * 2f * pop, pix * pop), dir = Rot2(ang), color = col, sprite = FxArt.Leaf });
                 }
                 else
                 {
-                    float w = p.sprite == 6 ? pix * 1.1f : pix;
-                    float h = p.sprite == 6 ? pix * 2.2f : pix;
+                    float w = p.sprite == FxArt.Feather ? pix * 1.1f : pix;
+                    float h = p.sprite == FxArt.Feather ? pix * 2.2f : pix;
                     dest.Add(new FxQuad { pos = pos, size = new Vector2(h, w), dir = Rot2(p.rot * Mathf.Deg2Rad), color = col, sprite = p.sprite });
                 }
             }

@@ -114,7 +114,7 @@ namespace HoldfastExtras
                 freq = R(0.6f, 1.4f),
                 rot = R(0, 6.283f),
                 spin = R(-1.2f, 1.2f),
-                sprite = R() < 0.5f ? 2 : 4, // two flake sprites
+                sprite = R() < 0.5f ? FxArt.Flake : FxArt.FlakeB,
             };
         }
 
@@ -172,11 +172,11 @@ namespace HoldfastExtras
                 float s = f.z > 0.78f ? Mathf.Lerp(16, 34, (f.z - 0.78f) / 0.22f) * k : Mathf.Lerp(3.5f, 9f, f.z / 0.78f) * k;
                 // Soft cool shadow under the flake.
                 Quad(alphaQuads, f.p + new Vector2(0.6f, -0.8f) * k, s * 2.1f, s * 2.1f, Vector2.right,
-                    new Color(0.05f, 0.07f, 0.1f, 0.16f * a), 0);
+                    new Color(0.05f, 0.07f, 0.1f, 0.16f * a), FxArt.Glow);
                 if (f.z > 0.78f)
                     Quad(alphaQuads, f.p, s, s, Rot(f.rot), cool, f.sprite);
                 else
-                    Quad(alphaQuads, f.p, s, s, Vector2.right, cool, 1); // round dot
+                    Quad(alphaQuads, f.p, s, s, Vector2.right, cool, FxArt.Dot);
             }
 
             // Bokeh drift
@@ -189,7 +189,7 @@ namespace HoldfastExtras
                 // above the top.
                 if (b.y < -b.z) b = new Vector4(R() * W, H + b.z + R(0, 300) * k, R(50, 90) * k, R(0, 6.283f));
                 bokeh[i] = b;
-                Quad(alphaQuads, new Vector2(b.x, b.y), b.z, b.z, Vector2.right, new Color(1, 1, 1, 0.10f), 0);
+                Quad(alphaQuads, new Vector2(b.x, b.y), b.z, b.z, Vector2.right, new Color(1, 1, 1, 0.10f), FxArt.Glow);
             }
         }
 
@@ -332,8 +332,8 @@ namespace HoldfastExtras
                     });
                 }
                 var d = Dir(s.v);
-                Quad(glowQuads, s.p, 30 * k, 5 * k, d, new Color(1f, 0.85f, 0.6f, 0.95f), 3); // spindle
-                Quad(glowQuads, s.p, 22 * k, 22 * k, Vector2.right, new Color(1f, 0.7f, 0.4f, 0.35f), 0);
+                Quad(glowQuads, s.p, 30 * k, 5 * k, d, new Color(1f, 0.85f, 0.6f, 0.95f), FxArt.Streak); // spindle
+                Quad(glowQuads, s.p, 22 * k, 22 * k, Vector2.right, new Color(1f, 0.7f, 0.4f, 0.35f), FxArt.Glow);
 
                 // Bursts when the rise slows to 25k px/s, which leaves only about 0.8k px of climb
                 // (25²/760), so shells pop just short of the apex.
@@ -419,7 +419,7 @@ namespace HoldfastExtras
                 if (s.ember)
                 {
                     float sz = 3.2f * k * s.size;
-                    Quad(glowQuads, s.p, sz * 2, sz * 2, Vector2.right, col * new Color(1, 1, 1, 0.8f), 1);
+                    Quad(glowQuads, s.p, sz * 2, sz * 2, Vector2.right, col * new Color(1, 1, 1, 0.8f), FxArt.Dot);
                     continue;
                 }
                 // Trail: overlapping quads between the history points, tapering behind the bead.
@@ -437,12 +437,12 @@ namespace HoldfastExtras
                     ct.a *= frac * frac * (s.willow ? 0.9f : 0.75f);
                     // Skips segments under half a pixel, which also keeps seg / len from dividing
                     // by near zero.
-                    if (len > 0.5f) Quad(glowQuads, (tail + prev) * 0.5f, len + w * frac, w * (0.35f + 0.65f * frac), seg / len, ct, 1);
+                    if (len > 0.5f) Quad(glowQuads, (tail + prev) * 0.5f, len + w * frac, w * (0.35f + 0.65f * frac), seg / len, ct, FxArt.Dot);
                     tail = prev;
                 }
-                Quad(glowQuads, s.p, w * 1.5f, w * 1.5f, Vector2.right, col, 1);
+                Quad(glowQuads, s.p, w * 1.5f, w * 1.5f, Vector2.right, col, FxArt.Dot);
                 var hot = col; hot.a *= 0.28f;
-                Quad(glowQuads, s.p, 30 * k * s.size, 30 * k * s.size, Vector2.right, hot, 0);
+                Quad(glowQuads, s.p, 30 * k * s.size, 30 * k * s.size, Vector2.right, hot, FxArt.Glow);
             }
             sparks.AddRange(spent);
 
@@ -457,11 +457,11 @@ namespace HoldfastExtras
                 float a = fl.w * Mathf.Exp(-fl.z * 9f);
                 if (fl.z > 2.2f) { flashes.RemoveAt(i); flashCols.RemoveAt(i); continue; }
                 var c = Color.Lerp(Color.white, flashCols[i], 0.5f); c.a = a * 0.6f;
-                Quad(glowQuads, new Vector2(fl.x, fl.y), 340 * k, 340 * k, Vector2.right, c, 0);
+                Quad(glowQuads, new Vector2(fl.x, fl.y), 340 * k, 340 * k, Vector2.right, c, FxArt.Glow);
                 var big = c; big.a = fl.w * 0.16f * Mathf.Exp(-fl.z * 1.6f);
-                Quad(glowQuads, new Vector2(fl.x, fl.y), 900 * k, 900 * k, Vector2.right, big, 0);
+                Quad(glowQuads, new Vector2(fl.x, fl.y), 900 * k, 900 * k, Vector2.right, big, FxArt.Glow);
                 c.a = a;
-                Quad(glowQuads, new Vector2(fl.x, fl.y), 60 * k, 60 * k, Vector2.right, c, 5); // core
+                Quad(glowQuads, new Vector2(fl.x, fl.y), 60 * k, 60 * k, Vector2.right, c, FxArt.Star); // core
             }
         }
 
@@ -496,7 +496,7 @@ namespace HoldfastExtras
             float hearth = 0.8f + 0.2f * Mathf.PerlinNoise(t * 0.4f, 3.1f);
             // Centred below the bottom edge so that only the upper part of the glow shows.
             Quad(glowQuads, new Vector2(W * 0.5f, -H * 0.12f), W * 1.5f, H * 0.55f, Vector2.right,
-                new Color(1f, 0.32f, 0.06f, 0.2f * hearth), 0);
+                new Color(1f, 0.32f, 0.06f, 0.2f * hearth), FxArt.Glow);
 
             for (int i = embers.Count - 1; i >= 0; i--)
             {
@@ -535,9 +535,9 @@ namespace HoldfastExtras
                 float speed = e.v.magnitude;
                 // The streak grows with speed. At 65k px/s and size 1 it is 8.25k px long.
                 float len = (5f + speed * 0.05f / k) * k * e.size;
-                Quad(glowQuads, e.p, len, 6 * k * e.size, d, col, 3);
+                Quad(glowQuads, e.p, len, 6 * k * e.size, d, col, FxArt.Streak);
                 var glow = col; glow.a *= 0.5f;
-                Quad(glowQuads, e.p, 30 * k * e.size, 26 * k * e.size, Vector2.right, glow, 0);
+                Quad(glowQuads, e.p, 30 * k * e.size, 26 * k * e.size, Vector2.right, glow, FxArt.Glow);
             }
         }
     }
