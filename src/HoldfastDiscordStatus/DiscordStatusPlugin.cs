@@ -210,12 +210,12 @@ namespace HoldfastDiscordStatus
         static string ClassName(PlayerClass c, FactionCountry f)
         {
             string n = c.ToString();
-            string wwSuffix;
+            string wwName;
             // The World War 1 names win over the general ones. A class in neither list is spaced
             // out by Nice.
-            if (IsWW1(f) && WW1Names.TryGetValue(n, out wwSuffix)) return wwSuffix;
-            string suffix;
-            return ClassNames.TryGetValue(n, out suffix) ? suffix : Nice(n);
+            if (IsWW1(f) && WW1Names.TryGetValue(n, out wwName)) return wwName;
+            string name;
+            return ClassNames.TryGetValue(n, out name) ? name : Nice(n);
         }
 
         static string FactionName(FactionCountry f)

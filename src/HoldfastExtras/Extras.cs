@@ -1033,13 +1033,13 @@ namespace HoldfastExtras
                 for (int x = 0; x < w; x++)
                 {
                     float v = y / (float)(h - 1);
-                    float h_ = x / (float)(w - 1) - 0.5f;
+                    float fromCentre = x / (float)(w - 1) - 0.5f;
                     // v² (3 − 2v) is smoothstep, so the colour eases between bottom and top
                     // instead of blending in a straight line.
                     Color c = Color.Lerp(bottom, top, v * v * (3f - 2f * v));
-                    // h_ runs from −0.5 to 0.5, so 4h² goes from 0 at the centre to 1 at the
-                    // edges. This darkens the sides by up to 35%.
-                    c *= 1f - 0.35f * h_ * h_ * 4f;
+                    // fromCentre runs from −0.5 to 0.5, so 4 fromCentre² goes from 0 at the centre
+                    // to 1 at the edges. This darkens the sides by up to 35%.
+                    c *= 1f - 0.35f * fromCentre * fromCentre * 4f;
                     c.a = 1f;
                     t.SetPixel(x, y, c);
                 }

@@ -204,10 +204,10 @@ namespace HoldfastExtras
 
         private void Launch(bool july)
         {
-            float base_ = 380 * k;
-            // Launch speed is sqrt(2·g·apex) with g = base_, so a shell rises about apex px before
-            // stalling. For example, at H = 1080 (k = 1) and apex = 648, v ≈ 702 px/s. base_ must
-            // stay equal to the gravity used in Fireworks, or shells miss their apex.
+            float gravity = 380 * k;
+            // Launch speed is sqrt(2·g·apex) with g = gravity, so a shell rises about apex px
+            // before stalling. For example, at H = 1080 (k = 1) and apex = 648, v ≈ 702 px/s. It
+            // must stay equal to the gravity used in Fireworks, or shells miss their apex.
             float apex = R(0.52f, 0.86f) * H;
             var pal = july ? July : NewYear;
             float d = R();
@@ -216,7 +216,7 @@ namespace HoldfastExtras
             shells.Add(new Shell
             {
                 p = new Vector2(R(0.12f, 0.88f) * W, -20 * k),
-                v = new Vector2(R(-40f, 40f) * k, Mathf.Sqrt(2 * base_ * apex)),
+                v = new Vector2(R(-40f, 40f) * k, Mathf.Sqrt(2 * gravity * apex)),
                 kind = kind,
                 // Willows are amber and crackles pale gold whatever the palette says
                 col = kind == Kind.Willow ? new Color(1f, 0.72f, 0.32f)
@@ -312,12 +312,12 @@ namespace HoldfastExtras
                 launchTimer = R(0.7f, 1.8f) / Mathf.Max(0.25f, amount);
             }
 
-            float base_ = 380 * k;
+            float gravity = 380 * k;
 
             for (int i = shells.Count - 1; i >= 0; i--)
             {
                 var s = shells[i];
-                s.v.y -= base_ * dt;
+                s.v.y -= gravity * dt;
                 s.p += s.v * dt;
                 s.trail -= dt;
                 if (s.trail <= 0)
@@ -348,7 +348,7 @@ namespace HoldfastExtras
             // Sparks born during this pass collect here and join the list after the loop. The
             // backward loop can then RemoveAt safely, and newborns are not stepped or drawn until
             // the next frame.
-            var spent = new List<Spark>();
+            var born = new List<Spark>();
             for (int i = sparks.Count - 1; i >= 0; i--)
             {
                 var s = sparks[i];
@@ -361,7 +361,7 @@ namespace HoldfastExtras
                         // parent's velocity. They have no split flag, so they never split again.
                         for (int k2 = 0; k2 < 4; k2++)
                         {
-                            spent.Add(new Spark
+                            born.Add(new Spark
                             {
                                 p = s.p, v = Rot(k2 * 1.5708f + 0.785f + R(-0.1f, 0.1f)) * 220f * k + s.v * 0.3f,
                                 col = s.col, max = R(0.8f, 1.1f), drag = 1.6f, grav = 70f * k, size = 0.9f,
@@ -382,7 +382,7 @@ namespace HoldfastExtras
                     if (s.trail <= 0)
                     {
                         s.trail = 0.05f;
-                        spent.Add(new Spark
+                        born.Add(new Spark
                         {
                             p = s.p, v = new Vector2(R(-6, 6), R(-20, -8)) * k, col = new Color(1f, 0.62f, 0.25f),
                             max = R(0.7f, 1.1f), drag = 1f, grav = 25f * k, size = 0.4f, ember = true,
@@ -444,7 +444,7 @@ namespace HoldfastExtras
                 var hot = col; hot.a *= 0.28f;
                 Quad(glowQuads, s.p, 30 * k * s.size, 30 * k * s.size, Vector2.right, hot, FxArt.Glow);
             }
-            sparks.AddRange(spent);
+            sparks.AddRange(born);
 
             // Flashes
             for (int i = flashes.Count - 1; i >= 0; i--)
