@@ -10,7 +10,7 @@ using static Host;
 public class MusicTests
 {
     static int TrackIndex => Field<int>(X, "trackIndex");
-    static AudioSource Playing => Field<AudioSource>(X, "musicSource2");
+    static AudioSource Playing => Field<AudioSource>(X, "currentSource");
 
     static void Marches(bool shuffle = false)
     {

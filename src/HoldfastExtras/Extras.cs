@@ -72,7 +72,7 @@ namespace HoldfastExtras
         internal static readonly string[] MusicExt = new[] { ".ogg", ".mp3", ".wav", ".mp4", ".m4a" };
         const string GameMusicBus = "Menu Music";
 
-        AudioSource musicSource2;
+        AudioSource currentSource;
         internal readonly List<string> tracks = new List<string>();
         int trackIndex = -1;
         internal int myTrackCount;
@@ -177,8 +177,8 @@ namespace HoldfastExtras
         {
             sfxSource = MakeSource("HoldfastExtras SFX");
             voiceSource = MakeSource("HoldfastExtras Voice");
-            musicSource2 = MakeSource("HoldfastExtras Music");
-            musicSource2.loop = false;
+            currentSource = MakeSource("HoldfastExtras Music");
+            currentSource.loop = false;
         }
 
         AudioSource MakeSource(string n)
@@ -538,7 +538,7 @@ namespace HoldfastExtras
             // Equal-power crossfade. Halfway through (gain 0.5) both sources sit at sin(45°) ≈
             // 0.71 of the target, so the loudness holds steady. Each gain moves over CrossFade = 4
             // s.
-            musicSource2.volume = target * Mathf.Sin(newGain * Mathf.PI / 2f);
+            currentSource.volume = target * Mathf.Sin(newGain * Mathf.PI / 2f);
             if (oldSource != null)
             {
                 oldGain = Mathf.MoveTowards(oldGain, 0f, Time.unscaledDeltaTime / CrossFade);
@@ -556,24 +556,24 @@ namespace HoldfastExtras
             {
                 // The game's menu bus is muted only while one of our sources is actually playing.
                 // While a track is still loading, the game's music keeps playing.
-                MuteGameMusic(musicSource2.isPlaying || (oldSource != null && oldSource.isPlaying));
+                MuteGameMusic(currentSource.isPlaying || (oldSource != null && oldSource.isPlaying));
                 // No decisions are made during a load. NextTrack would ignore them anyway, and a
                 // half-loaded source would look like a failure.
                 if (loadingTrack) return;
-                var clip = musicSource2.clip;
+                var clip = currentSource.clip;
                 // A source started in the last 2 s gets time to begin playing before a stopped
                 // source counts as failed.
                 bool justStarted = Time.unscaledTime - trackStartedAt < 2f;
-                bool failed = !musicSource2.isPlaying && !justStarted && (clip == null || clip.loadState != AudioDataLoadState.Loading);
+                bool failed = !currentSource.isPlaying && !justStarted && (clip == null || clip.loadState != AudioDataLoadState.Loading);
                 // A track counts as ended 4 s before its real end, so the next one crossfades over
                 // the tail. Tracks of 12 s or less play to the end and are then caught as not
                 // playing.
-                bool ended = musicSource2.isPlaying && clip != null && clip.length > 12f && musicSource2.time >= clip.length - 4f;
+                bool ended = currentSource.isPlaying && clip != null && clip.length > 12f && currentSource.time >= clip.length - 4f;
                 if (clip == null || failed || ended) NextTrack(1);
             }
             else if (fade <= 0f)
             {
-                if (musicSource2.isPlaying) musicSource2.Stop();
+                if (currentSource.isPlaying) currentSource.Stop();
                 if (oldSource != null) { oldSource.Stop(); oldSource = null; }
                 MuteGameMusic(false);
             }
@@ -649,29 +649,29 @@ namespace HoldfastExtras
                 // If a track is playing, it becomes the outgoing source at full gain and the new
                 // one starts at zero gain. If not, the old clip is freed and the new track starts
                 // at full gain with no crossfade.
-                if (musicSource2.isPlaying)
+                if (currentSource.isPlaying)
                 {
-                    oldSource = musicSource2; oldClip = currentClip; oldGain = 1f; newGain = 0f;
+                    oldSource = currentSource; oldClip = currentClip; oldGain = 1f; newGain = 0f;
                 }
                 else
                 {
                     // The clip is detached before it is destroyed, so the source never holds a
                     // destroyed clip.
-                    musicSource2.clip = null;
+                    currentSource.clip = null;
                     if (currentClip != null) Destroy(currentClip);
                     newGain = 1f;
                 }
                 // The first music source is A and B is made on demand. The new track always goes
                 // on whichever of the two isn't fading out, so they alternate.
-                if (musicSourceA == null) musicSourceA = musicSource2;
+                if (musicSourceA == null) musicSourceA = currentSource;
                 if (oldSource != null)
-                    musicSource2 = oldSource == musicSourceA ? musicSourceB : musicSourceA;
+                    currentSource = oldSource == musicSourceA ? musicSourceB : musicSourceA;
                 currentClip = clip;
-                musicSource2.clip = clip;
-                musicSource2.Play();
+                currentSource.clip = clip;
+                currentSource.Play();
                 trackStartedAt = Time.unscaledTime;
                 nowPlaying = Pretty(path);
-                Logger.LogInfo("Menu music: " + nowPlaying + " (" + clip.length.ToString("0") + " s, volume " + musicSource2.volume.ToString("0.00") + ")");
+                Logger.LogInfo("Menu music: " + nowPlaying + " (" + clip.length.ToString("0") + " s, volume " + currentSource.volume.ToString("0.00") + ")");
             }));
         }
 
@@ -689,7 +689,7 @@ namespace HoldfastExtras
 
         void StopMusic()
         {
-            try { musicSource2.Stop(); if (oldSource != null) oldSource.Stop(); oldSource = null; }
+            try { currentSource.Stop(); if (oldSource != null) oldSource.Stop(); oldSource = null; }
             catch { }
             nowPlaying = null;
             MuteGameMusic(false);
@@ -1547,7 +1547,7 @@ namespace HoldfastExtras
                 : tracks.Count == 0 ? "No tracks found. Put .mp3, .ogg or .wav files in your music folder, then press Rescan."
                 : InMenu ? "Now playing: " + (nowPlaying ?? "...") : "Plays when you're back in the main menu.";
             Note(status + "  (" + tracks.Count.ToString() + " track" + (tracks.Count == 1 ? "" : "s") + (myTrackCount > 0 ? ", " + myTrackCount + " of yours" : "") + ")");
-            Note("Status: " + (InMenu ? "main menu" : "in a battle") + "  ·  game menu-music volume " + Mathf.RoundToInt(GameMenuVolume * 100f) + "%  ·  " + (musicSource2.isPlaying ? "playing" : "not playing") + (GameMenuVolume <= 0f ? "  (turn up Menu Music in Holdfast's audio settings)" : ""));
+            Note("Status: " + (InMenu ? "main menu" : "in a battle") + "  ·  game menu-music volume " + Mathf.RoundToInt(GameMenuVolume * 100f) + "%  ·  " + (currentSource.isPlaying ? "playing" : "not playing") + (GameMenuVolume <= 0f ? "  (turn up Menu Music in Holdfast's audio settings)" : ""));
             if (skippedTracks > 0) Note(skippedTracks + " file(s) couldn't be read - convert .mp4/.m4a files to .mp3 or .ogg.");
             int n;
             if (Buttons(out n, "Previous", "Next", "Open my music folder", "Rescan"))
