@@ -162,7 +162,7 @@ namespace HoldfastExtras
             "hs_wig", "hs_jackpot", "hs_firework_launch", "hs_champagne", "hs_laurel" };
         const float FxFadeStart = 35f, FxFadeEnd = 70f, SoundMaxDistance = 80f;
         float uiScale = 1f;
-        readonly List<WP> wparts = new List<WP>(512);
+        readonly List<WorldParticle> wparts = new List<WorldParticle>(512);
         readonly System.Random wr = new System.Random();
         GameObject wRoot;
         FxGraphic wAlpha, wGlow;
@@ -1622,12 +1622,12 @@ namespace HoldfastExtras
 
         // ---- headshot effects ----------------------------------------------
 
-        struct WP
+        /// <summary>
+        /// Per-particle state. Ring particles (ringR &gt; 0) orbit a moving centre. All others
+        /// move freely with drag and gravity.
+        /// </summary>
+        struct WorldParticle
         {
-            /// <summary>
-            /// Per-particle state. Ring particles (ringR &gt; 0) orbit a moving centre. All others
-            /// move freely with drag and gravity.
-            /// </summary>
             public Vector3 p, v;
             public float life, max;
             public float size, rot, spin, grow;
@@ -1783,7 +1783,7 @@ namespace HoldfastExtras
             src.Play();
         }
 
-        void Add(WP p)
+        void Add(WorldParticle p)
         {
             // There are never more than 1400 live particles. Anything over the cap is dropped
             // without notice, so a burst can come out thinner when several effects overlap.
@@ -1806,7 +1806,7 @@ namespace HoldfastExtras
         {
             int i;
             for (i = 0; i < 16; i++)
-                Add(new WP
+                Add(new WorldParticle
                 {
                     p = h, v = Cone(0.18f) * W(6f, 12f), max = W(1.8f, 2.6f),
                     size = W(0.30f, 0.50f), grow = W(0.7f, 1.2f), drag = 1.4f, grav = 0.6f,
@@ -1814,13 +1814,13 @@ namespace HoldfastExtras
                     c = new Color(0.97f, 0.96f, 0.93f, 0.6f), sprite = FxArt.Smoke
                 });
             for (i = 0; i < 60; i++)
-                Add(new WP
+                Add(new WorldParticle
                 {
                     p = h, v = Cone(0.35f) * W(6f, 13f), max = W(1.8f, 2.6f),
                     size = W(0.03f, 0.05f), drag = 0.9f, grav = 6f,
                     c = new Color(1f, 1f, 1f, 0.95f), sprite = FxArt.Dot
                 });
-            Add(new WP { p = h, max = 0.25f, size = 1.2f, c = new Color(1f, 1f, 0.95f, 0.5f), sprite = FxArt.Glow, glow = true });
+            Add(new WorldParticle { p = h, max = 0.25f, size = 1.2f, c = new Color(1f, 1f, 0.95f, 0.5f), sprite = FxArt.Glow, glow = true });
         }
 
         /// <summary>Gold coins bursting out of the head, spinning as they fall.</summary>
@@ -1828,28 +1828,28 @@ namespace HoldfastExtras
         {
             int i;
             for (i = 0; i < 40; i++)
-                Add(new WP
+                Add(new WorldParticle
                 {
                     p = h, v = Cone(0.32f) * W(8f, 14f), max = W(2.4f, 3.2f),
                     size = W(0.12f, 0.17f), drag = 0.15f, grav = 9.8f,
                     flip = W(0f, 6.28f), flipRate = W(12f, 22f),
                     c = new Color(1f, 0.80f, 0.25f), sprite = FxArt.Coin, coin = true
                 });
-            Add(new WP { p = h, max = 0.3f, size = 1.4f, c = new Color(1f, 0.85f, 0.4f, 0.6f), sprite = FxArt.Glow, glow = true });
+            Add(new WorldParticle { p = h, max = 0.3f, size = 1.4f, c = new Color(1f, 0.85f, 0.4f, 0.6f), sprite = FxArt.Glow, glow = true });
         }
 
         /// <summary>A rocket that climbs, then explodes in a shower of stars and crackle.</summary>
         void Firework(Vector3 h)
         {
-            Add(new WP
+            Add(new WorldParticle
             {
                 p = h, v = Cone(0.06f) * W(14f, 15.5f), max = 3f, size = 0.12f, grav = 9.8f, drag = 0.05f,
                 rocket = true, burstCol = RocketCols[wr.Next(RocketCols.Length)],
                 c = new Color(1f, 0.85f, 0.6f), sprite = FxArt.Streak, glow = true, stretch = true
             });
-            Add(new WP { p = h, max = 0.2f, size = 1.2f, c = new Color(1f, 0.8f, 0.5f, 0.7f), sprite = FxArt.Glow, glow = true });
+            Add(new WorldParticle { p = h, max = 0.2f, size = 1.2f, c = new Color(1f, 0.8f, 0.5f, 0.7f), sprite = FxArt.Glow, glow = true });
             for (int i = 0; i < 6; i++)
-                Add(new WP
+                Add(new WorldParticle
                 {
                     p = h, v = WSphere() * 0.6f + Vector3.up, max = 1.2f, size = 0.30f, grow = 0.8f,
                     drag = 2f, c = new Color(0.8f, 0.78f, 0.74f, 0.45f), sprite = FxArt.Smoke
@@ -1861,32 +1861,32 @@ namespace HoldfastExtras
             if (killDing.Value) Play3D("hs_firework_burst", at);
             for (int i = 0; i < 90; i++)
             {
-                Add(new WP
+                Add(new WorldParticle
                 {
                     p = at, v = WSphere() * W(8f, 11f), max = W(1.1f, 1.6f), size = 0.10f, drag = 1.6f, grav = 3f,
                     c = col, sprite = FxArt.Streak, glow = true, stretch = true, crackle = i % 3 == 0, flip = W(0f, 6.28f)
                 });
             }
-            Add(new WP { p = at, max = 0.3f, size = 6f, c = Color.Lerp(col, Color.white, 0.5f), sprite = FxArt.Glow, glow = true });
-            Add(new WP { p = at, max = 0.15f, size = 2f, c = Color.white, sprite = FxArt.Star, glow = true });
+            Add(new WorldParticle { p = at, max = 0.3f, size = 6f, c = Color.Lerp(col, Color.white, 0.5f), sprite = FxArt.Glow, glow = true });
+            Add(new WorldParticle { p = at, max = 0.15f, size = 2f, c = Color.white, sprite = FxArt.Star, glow = true });
         }
 
         /// <summary>A cork popping out of the head, then a spray of sparkly gold bubbles.</summary>
         void Champagne(Vector3 h)
         {
-            Add(new WP
+            Add(new WorldParticle
             {
                 p = h, v = new Vector3(W(-0.5f, 0.5f), 18f, W(-0.5f, 0.5f)), max = 3.6f, size = 0.12f,
                 grav = 9.8f, spin = 900f, c = new Color(0.78f, 0.62f, 0.40f), sprite = FxArt.Dot
             });
             for (int i = 0; i < 110; i++)
-                Add(new WP
+                Add(new WorldParticle
                 {
                     p = h, v = Cone(0.15f) * W(9f, 15f), max = W(1.6f, 2.6f), size = W(0.04f, 0.07f),
                     drag = 0.35f, grav = 9.8f, phase = i * 0.008f, c = new Color(1f, 0.82f, 0.35f), sprite = FxArt.Dot
                 });
             for (int i = 0; i < 8; i++)
-                Add(new WP
+                Add(new WorldParticle
                 {
                     p = h, v = Cone(0.2f) * W(3f, 6f), max = 1.4f, size = 0.25f, grow = 0.6f, drag = 1.5f,
                     phase = i * 0.05f, c = new Color(1f, 0.98f, 0.9f, 0.5f), sprite = FxArt.Smoke
@@ -1901,7 +1901,7 @@ namespace HoldfastExtras
             {
                 // The 24 leaves start evenly spaced, 15° apart.
                 float ang = i / 24f * 6.283f;
-                Add(new WP
+                Add(new WorldParticle
                 {
                     ringCenter = h, ringVel = up, ringR = 0.45f, ringAng = ang, ringSpeed = 4.0f,
                     burstT = 1.05f, max = 3.2f, size = 0.16f,
@@ -1911,7 +1911,7 @@ namespace HoldfastExtras
             }
             for (int i = 0; i < 24; i++)
             {
-                Add(new WP
+                Add(new WorldParticle
                 {
                     p = h, v = Cone(0.12f) * W(8f, 11.5f), max = W(1.0f, 1.4f), size = W(0.12f, 0.20f), drag = 0.4f,
                     grav = 9.8f, phase = i * 0.02f,
@@ -1984,7 +1984,7 @@ namespace HoldfastExtras
             // list, above i, so they first move on the next frame.
             for (int i = wparts.Count - 1; i >= 0; i--)
             {
-                WP p = wparts[i];
+                WorldParticle p = wparts[i];
                 p.life += dt;
                 // A particle's life counts up from zero but it only starts at life = phase, so
                 // phase is a start delay. Its total time on screen is max + phase, and t below is
@@ -2017,7 +2017,7 @@ namespace HoldfastExtras
                             // Ring flashes stop being added at 880 particles. This keeps room
                             // under Add's 1400 cap for the leaves and bursts already running.
                             if (wparts.Count < 880)
-                                Add(new WP { p = p.ringCenter, max = 0.4f, size = 3f, c = new Color(1f, 0.85f, 0.4f, 0.25f), sprite = FxArt.Glow, glow = true });
+                                Add(new WorldParticle { p = p.ringCenter, max = 0.4f, size = 3f, c = new Color(1f, 0.85f, 0.4f, 0.25f), sprite = FxArt.Glow, glow = true });
                         }
                     }
                     else
@@ -2041,7 +2041,7 @@ namespace HoldfastExtras
                                 // While the rocket climbs it drops a spark every 20 ms. Each spark
                                 // gets a little backward drift against the rocket's velocity.
                                 p.trail = 0.020f;
-                                Add(new WP
+                                Add(new WorldParticle
                                 {
                                     p = p.p,
                                     v = WSphere() * 0.6f - p.v * 0.05f,
@@ -2061,7 +2061,7 @@ namespace HoldfastExtras
                     p.size += p.grow * dt;
                     p.flip += p.flipRate * dt;
                 }
-                // WP is a struct, so p is a copy. Every change above is lost unless it is written
+                // WorldParticle is a struct, so p is a copy. Every change above is lost unless it is written
                 // back into the list here.
                 wparts[i] = p;
                 if (t < 0f || cam == null || hidden) continue;
