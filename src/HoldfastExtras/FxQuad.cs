@@ -1,13 +1,10 @@
-using BepInEx;
-using BepInEx.Bootstrap;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace HoldfastExtras
 {
     /// <summary>
-    /// Plain value record for one map overlay marker, copied on assignment.
+    /// One sprite that FxGraphic draws: its centre, size, direction, colour and atlas cell (an
+    /// FxArt constant). A plain value, copied on assignment.
     /// </summary>
     public struct FxQuad
     {
