@@ -301,10 +301,10 @@ namespace HoldfastDiscordStatus
         static string Q(string s)
         {
             var b = new StringBuilder("\"");
-            string v = s ?? "";
-            for (int i = 0; i < v.Length; i++)
+            s = s ?? "";
+            for (int i = 0; i < s.Length; i++)
             {
-                char c = v[i];
+                char c = s[i];
                 if (c == '"' || c == '\\') b.Append('\\').Append(c);
                 else if (c < 32) b.Append("\\u").Append(((int)c).ToString("x4"));
                 else b.Append(c);

@@ -1010,9 +1010,8 @@ namespace HoldfastExtras
                 color = Color.white;
             }
             backdrop.texture = tex;
-            Color c = color;
-            c.a = fxFade;
-            backdrop.color = c;
+            color.a = fxFade;
+            backdrop.color = color;
             // cover without distortion: crop the source to the screen's own proportions
             float screen = (float)Screen.width / Mathf.Max(1, Screen.height);
             float src = (float)tex.width / Mathf.Max(1, tex.height);
@@ -1688,7 +1687,7 @@ namespace HoldfastExtras
 
         internal void HeadshotAt(ClientRoundPlayer victim)
         {
-            Vector3? h = victim != null ? BodyOf(victim) : (Vector3?)null;
+            Vector3? h = victim != null ? BodyOf(victim) : null;
             if (h == null) return;
             SpawnHeadshot(h.Value, false);
         }
@@ -1803,8 +1802,7 @@ namespace HoldfastExtras
         /// <summary>A puff of wig powder bursting out of the head.</summary>
         void Wig(Vector3 h)
         {
-            int i;
-            for (i = 0; i < 16; i++)
+            for (int i = 0; i < 16; i++)
                 Add(new WorldParticle
                 {
                     p = h, v = Cone(0.18f) * W(6f, 12f), max = W(1.8f, 2.6f),
@@ -1812,7 +1810,7 @@ namespace HoldfastExtras
                     rot = W(0f, 360f), spin = W(-60f, 60f), phase = i * 0.03f,
                     c = new Color(0.97f, 0.96f, 0.93f, 0.6f), sprite = FxArt.Smoke
                 });
-            for (i = 0; i < 60; i++)
+            for (int i = 0; i < 60; i++)
                 Add(new WorldParticle
                 {
                     p = h, v = Cone(0.35f) * W(6f, 13f), max = W(1.8f, 2.6f),
@@ -1825,8 +1823,7 @@ namespace HoldfastExtras
         /// <summary>Gold coins bursting out of the head, spinning as they fall.</summary>
         void Jackpot(Vector3 h)
         {
-            int i;
-            for (i = 0; i < 40; i++)
+            for (int i = 0; i < 40; i++)
                 Add(new WorldParticle
                 {
                     p = h, v = Cone(0.32f) * W(8f, 14f), max = W(2.4f, 3.2f),
