@@ -567,7 +567,7 @@ namespace HoldfastExtras
                 // A track counts as ended 4 s before its real end, so the next one crossfades over
                 // the tail. Tracks of 12 s or less play to the end and are then caught as not
                 // playing.
-                bool ended = currentSource.isPlaying && clip != null && clip.length > 12f && currentSource.time >= clip.length - 4f;
+                bool ended = currentSource.isPlaying && clip != null && clip.length > 12f && currentSource.time >= clip.length - CrossFade;
                 if (clip == null || failed || ended) NextTrack(1);
             }
             else if (fade <= 0f)

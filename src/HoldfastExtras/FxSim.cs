@@ -359,11 +359,11 @@ namespace HoldfastExtras
                     {
                         // Four children along the diagonals at 220k px/s, keeping 30% of the
                         // parent's velocity. They have no split flag, so they never split again.
-                        for (int k2 = 0; k2 < 4; k2++)
+                        for (int child = 0; child < 4; child++)
                         {
                             born.Add(new Spark
                             {
-                                p = s.p, v = Rot(k2 * 1.5708f + 0.785f + R(-0.1f, 0.1f)) * 220f * k + s.v * 0.3f,
+                                p = s.p, v = Rot(child * 1.5708f + 0.785f + R(-0.1f, 0.1f)) * 220f * k + s.v * 0.3f,
                                 col = s.col, max = R(0.8f, 1.1f), drag = 1.6f, grav = 70f * k, size = 0.9f,
                                 hist = new Vector2[TrailLen],
                             });
